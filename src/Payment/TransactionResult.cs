@@ -1,0 +1,6 @@
+namespace GarreMex.Payment
+{
+    public abstract class TransactionResult
+    {
+    }
+}

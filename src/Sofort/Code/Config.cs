@@ -6,6 +6,7 @@ namespace GarreMex.Payment.Sofort
         public string ProjektId;
         public string ApiKey;
         public bool Active;
+        public string ApiUrl;
 
         private static Config _Default;
 

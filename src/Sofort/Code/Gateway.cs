@@ -87,7 +87,7 @@ namespace GarreMex.Payment.Sofort
 
         private static HttpWebRequest CreateAuthenticatedRequest()
         {
-            var request = (HttpWebRequest) WebRequest.Create(APIUrl);
+            var request = (HttpWebRequest) WebRequest.Create(Config.Default.ApiUrl ?? APIUrl);
             request.Method = "POST";
             request.Credentials = new NetworkCredential(Config.Default.Kundennummer, Config.Default.ApiKey);
             request.ContentType = "application/xml";

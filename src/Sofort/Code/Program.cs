@@ -20,6 +20,7 @@ namespace GarreMex.Payment.Sofort
                     Kundennummer = Kundennummer,
                     ApiKey = appArgs["ApiKey"],
                     ProjektId = appArgs["ProjektId"],
+                    ApiUrl = appArgs["ApiUrl"],
                     Active = true,
                 };
             }

@@ -7,7 +7,7 @@ namespace ACL.Sys
 {
     public static class EtcHandler<T> where T : new()
     {
-        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions() { IncludeFields = true, WriteIndented = true };
+        private static readonly JsonSerializerOptions Options = new JsonSerializerOptions() { IncludeFields = true };
 
         public static T LoadOrCreate(string variable, string path)
         {

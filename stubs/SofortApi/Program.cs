@@ -75,9 +75,9 @@ namespace SofortApi
                     .Select(id => new XElement("transaction_details", new[] { "transaction", "time", "status", "amount", "currency_code", "reasons" }
                         .Select(name => Transactions[id.Value].Element(name)))));
             }
-            if (string.IsNullOrEmpty((string)root.Element("project_id")) || (decimal)root.Element("amount") <= 0)
+            if ((decimal)root.Element("amount") <= 0)
             {
-                return new XElement("errors", new XElement("error", new XElement("code", "8010"), new XElement("message", "No project_id, or amount not above zero")));
+                return new XElement("errors", new XElement("error", new XElement("code", "8010"), new XElement("message", "Amount not above zero")));
             }
             string transaction = Guid.NewGuid().ToString("N");
             root.Add(new XElement("transaction", transaction), new XElement("status", "pending"), new XElement("time", Now()));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -61,6 +62,7 @@ namespace GarreMex.Payment.Sofort.Tests
         [Fact]
         public void PaidPaymentIsReportedSuccessfulAndAbortedOneFailed()
         {
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
             TransactionInfo info = Pay("");
             Assert.Equal((TransactionState.Successful, "B", 12.50m, "EUR"), (info.State, info.ID, info.Amount, info.Currency));
             Assert.Equal(TransactionState.Failed, Pay("?abort=1").State);

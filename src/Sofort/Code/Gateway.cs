@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -123,7 +124,7 @@ namespace GarreMex.Payment.Sofort
 
             XElement multipay = new XElement("multipay"); 
             multipay.Add(new XElement("project_id", Config.Default.ProjektId));
-            multipay.Add(new XElement("amount", info.Amount.ToString("0.00")));
+            multipay.Add(new XElement("amount", info.Amount.ToString("0.00", CultureInfo.InvariantCulture)));
             multipay.Add(new XElement("currency_code", "EUR"));
 
             XElement reasons = new XElement("reasons");

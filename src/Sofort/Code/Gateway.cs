@@ -101,8 +101,7 @@ namespace GarreMex.Payment.Sofort
             var response = (HttpWebResponse) request.GetResponse();
             var reader = new StreamReader(response.GetResponseStream());
             string ret = reader.ReadToEnd();
-            string statusCode = response.StatusCode.ToString();
-            Trace.WriteLine("SofortApiResponse=" + statusCode + ": " + ret);
+            Trace.WriteLine("SofortApiResponse=" + response.StatusCode + ": " + ret);
             return ret;
         }
 
@@ -231,8 +230,7 @@ namespace GarreMex.Payment.Sofort
         private static string ParseTransactionFromStatusNotification(string content)
         {
             XDocument doc = XDocument.Parse(content);
-            string transaction = GetValue(doc, "transaction");
-            return transaction;
+            return GetValue(doc, "transaction");
         }
     }
 }

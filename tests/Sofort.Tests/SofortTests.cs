@@ -19,13 +19,7 @@ namespace GarreMex.Payment.Sofort.Tests
         private static readonly HttpClient Client = new HttpClient(new HttpClientHandler() { AllowAutoRedirect = false });
         private static readonly string Api = Start(prefix => SofortApi.Program.Main(new[] { prefix, "12345", "secret" }));
         private static readonly BlockingCollection<TransactionInfo> Reported = new BlockingCollection<TransactionInfo>();
-        private static readonly string Listen;
-
-        static SofortTests()
-        {
-            Action<TransactionInfo> report = Reported.Add;
-            Listen = Start(prefix => PaymentEngine.TestListen(prefix, new Gateway(), report));
-        }
+        private static readonly string Listen = Start(prefix => PaymentEngine.TestListen(prefix, new Gateway(), Reported.Add));
 
         public SofortTests()
         {
